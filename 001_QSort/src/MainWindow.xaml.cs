@@ -142,6 +142,10 @@ namespace QSort
             localResultDAO = new WindowsFileResultDAO(clientId, dataLocation + Path.DirectorySeparatorChar + clientId);
             remoteResultDAO = new RESTResultDAO(clientId, apiUrl);
             resultManager = new ResultManager(localResultDAO, remoteResultDAO);
+
+            // Both managers start online; the start-online setting read into the menu item decides.
+            topicManager.OnlineMode = MenuItemOnlineMode.IsChecked;
+            resultManager.OnlineMode = MenuItemOnlineMode.IsChecked;
         }
 
         private void MainWindow_ValicationError(object sender, ValidationEventArgs e)
@@ -174,7 +178,8 @@ namespace QSort
         private void ReadSettings()
         {
             // Read setting from registry, or create some defaults if they are not present
-            clientId = (string)Microsoft.Win32.Registry.GetValue(REGISTRY_PATH, REGISTRY_CLIENT_ID, DEFAULT_CLIENT_ID);
+            // GetValue gives null rather than the default while the key itself does not exist yet.
+            clientId = (string)Microsoft.Win32.Registry.GetValue(REGISTRY_PATH, REGISTRY_CLIENT_ID, DEFAULT_CLIENT_ID) ?? DEFAULT_CLIENT_ID;
 
             dataLocation = (string)Microsoft.Win32.Registry.GetValue(REGISTRY_PATH, REGISTRY_DATA_LOCATION, null);
             if (dataLocation == null)

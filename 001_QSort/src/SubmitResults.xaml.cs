@@ -70,16 +70,16 @@ namespace QSort
                 StackPanel question = null;
                 switch (q.Type)
                 {
-                    case SurveyQuestion.SurveyQuestionType.Text:
+                    case SurveyQuestion.SurveyQuestionType.text:
                         question = formatTextSurvey(q);
                         break;
-                    case SurveyQuestion.SurveyQuestionType.YesNo:
+                    case SurveyQuestion.SurveyQuestionType.yesno:
                         question = formatYesNoSurvey(q);
                         break;
-                    case SurveyQuestion.SurveyQuestionType.YesText:
+                    case SurveyQuestion.SurveyQuestionType.yestext:
                         question = formatYesTextSurvey(q);
                         break;
-                    case SurveyQuestion.SurveyQuestionType.Selection:
+                    case SurveyQuestion.SurveyQuestionType.selection:
                         question = formatSelectionSurvey(q);
                         break;
                 }
@@ -373,7 +373,7 @@ namespace QSort
                     {
                         switch (q.Type)
                         { 
-                            case SurveyQuestion.SurveyQuestionType.Text:
+                            case SurveyQuestion.SurveyQuestionType.text:
                                 TextBox text = (TextBox)question.Children[1];
                                 if (q.Required && text.Text.Length == 0)
                                 {
@@ -383,7 +383,7 @@ namespace QSort
                                 text.BorderBrush = defaultInputBorderBrush;
                                 response.Text = text.Text;
                                 break;
-                            case SurveyQuestion.SurveyQuestionType.YesNo:
+                            case SurveyQuestion.SurveyQuestionType.yesno:
                                 {
                                     StackPanel selection_ynq = (StackPanel)question.Children[1];
                                     RadioButton q_yes = (RadioButton)selection_ynq.Children[0];
@@ -400,7 +400,7 @@ namespace QSort
                                     response.Text = q_yes.IsChecked.Value ? "yes" : "no";
                                 }
                                 break;
-                            case SurveyQuestion.SurveyQuestionType.YesText:
+                            case SurveyQuestion.SurveyQuestionType.yestext:
                                 {
                                     StackPanel selection_yt = (StackPanel)question.Children[1];
                                     RadioButton y = (RadioButton)selection_yt.Children[0];
@@ -434,7 +434,7 @@ namespace QSort
                                     }
                                 }
                                 break;
-                            case SurveyQuestion.SurveyQuestionType.Selection:
+                            case SurveyQuestion.SurveyQuestionType.selection:
                                 {
                                     StackPanel selection = (StackPanel)question.Children[1];
                                     // A selection answer is required whether or not the question

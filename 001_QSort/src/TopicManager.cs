@@ -283,8 +283,8 @@ namespace QSort
                 this.SetupTopic(topic);
 
                 // Must run after Create. The local resource folder and the final reload both
-                // depend on the stored topic.
-                this.SaveRemoteResources(topic, asynchronous);
+                // depend on the stored topic, which is what is returned.
+                topic = this.SaveRemoteResources(topic, asynchronous);
 
                 if (asynchronous)
                 {
@@ -469,7 +469,8 @@ namespace QSort
         /// </summary>
         /// <param name="topic">The topic</param>
         /// <param name="asynchronous">Perform asynchronously?</param>
-        private void SaveRemoteResources(Topic topic, bool asynchronous)
+        /// <returns>The stored topic, or null when asynchronous</returns>
+        private Topic SaveRemoteResources(Topic topic, bool asynchronous)
         {
             if (asynchronous)
             {
@@ -491,7 +492,7 @@ namespace QSort
                         }
                     }
                 });
-                return;
+                return null;
             }
 
             // Sizes are summed before any download starts, so totalProgress reflects bytes across
@@ -567,6 +568,7 @@ namespace QSort
                 this.DownloadComplete(topic);
             }
 
+            return topic;
 
         }
 

@@ -28,7 +28,7 @@ namespace QsortPCL.Data.Xml
         /// </summary>
         public XElement Write()
         {
-            string ns = "{http://xml.calvevia.com.au/schema/qsort-topic-v1}";
+            string ns = "{http://xml.example/schema/qsort-topic-v1}";
             XElement statementXElement = new XElement(ns + "statement",
                 new XAttribute("id", Id),
                 new XElement(ns + "text", Text));
@@ -82,7 +82,7 @@ namespace QsortPCL.Data.Xml
         /// </summary>
         public void Parse(XElement xml, string ns)
         {
-            if (ns == "http://xml.calvevia.com.au/schema/qsort-topic-v1")
+            if (ns == "http://xml.example/schema/qsort-topic-v1")
             {
                 string pre = "{" + ns + "}";
 

@@ -24,7 +24,7 @@ namespace QsortPCL.Data.Xml
         public void Parse(XElement xml, string ns)
         {
 
-            if (ns == "http://xml.calvevia.com.au/schema/qsort-result-v1")
+            if (ns == "http://xml.example/schema/qsort-result-v1")
             {
                 string pre = "{" + ns + "}";
                 // Every field is optional, and a missing element leaves the property as it was.
@@ -45,7 +45,7 @@ namespace QsortPCL.Data.Xml
                     Orgainsiation = xml.Element(pre + "organisation").Value.Trim();
                 }
             }
-            else if (ns == "http://xml.calvevia.com.au/schema/qsort-result-v2")
+            else if (ns == "http://xml.example/schema/qsort-result-v2")
             {
                 throw new Exception("v2 not implemented");
             }
@@ -62,7 +62,7 @@ namespace QsortPCL.Data.Xml
         /// </summary>
         public XElement Write()
         {
-            string ns = "{http://xml.calvevia.com.au/schema/qsort-result-v1}";
+            string ns = "{http://xml.example/schema/qsort-result-v1}";
             XElement file = new XElement(ns + "user");
 
             if (Id != null)
