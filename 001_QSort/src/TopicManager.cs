@@ -196,6 +196,7 @@ namespace QSort
         /// <param name="asynchronous">Perform asynchronously?</param>
         public void RetrieveTopics(bool asynchronous)
         {
+            cancel = false;
             // In offline mode this stays null, so the method always ends in the "no topics"
             // exception below.
             List<Topic> topics = null;

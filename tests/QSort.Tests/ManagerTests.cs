@@ -120,7 +120,9 @@ namespace QSort.Tests
         [Fact]
         public void RetrieveTopics_StoresEveryTopicOfTheServer()
         {
-            NewTopicManager(server.ApiUrl).RetrieveTopics(false);
+            TopicManager manager = NewTopicManager(server.ApiUrl);
+            manager.CancelAllDownloads();
+            manager.RetrieveTopics(false);
 
             Assert.Equal(new[] { "community-garden", "remote-work" }, new WindowsFileTopicDAO("client", folder).list().Select(t => t.Id).OrderBy(id => id));
         }
