@@ -67,6 +67,7 @@ namespace QSort
         /// or "cancel".
         /// </summary>
         private string delayZoomThreadActive = "";
+        private readonly object delayZoomLock = new object();
 
         public Statement Statement
         {

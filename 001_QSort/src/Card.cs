@@ -200,11 +200,10 @@ namespace QSort
             newLeft = Math.Max(0, newLeft);
             newTop = Math.Max(0, newTop);
 
-            // The parent must be a Canvas. Width is already the zoom size here only if an earlier
-            // zoom set it; on a fresh zoom it is still the original width, so the clamp uses that
-            // width.
-            newLeft = Math.Min(newLeft, ((Canvas)this.Parent).ActualWidth - this.Width);
-            newTop = Math.Min(newTop, ((Canvas)this.Parent).ActualHeight - this.Height);
+            // The parent must be a Canvas. The clamp uses the zoom size, so the enlarged card
+            // stays inside it.
+            newLeft = Math.Min(newLeft, ((Canvas)this.Parent).ActualWidth - zoomWidth);
+            newTop = Math.Min(newTop, ((Canvas)this.Parent).ActualHeight - zoomHeight);
 
             // Raises the zoomed card above its neighbours; UnZoom and ResetSize restore the stored
             // z-index.
@@ -371,9 +370,8 @@ namespace QSort
             // Checked once without the lock and again inside it so only one hover thread starts.
             if (this.delayZoomThreadActive.Length == 0)
             {
-                // The lock object is whatever string the field holds at that moment, so later
-                // assignments change which object is locked.
-                lock (this.delayZoomThreadActive)
+                // The field is reassigned, so a separate object is locked.
+                lock (this.delayZoomLock)
                 {
                     if (this.delayZoomThreadActive.Length == 0)
                     {
@@ -386,7 +384,7 @@ namespace QSort
             }
             else if (this.delayZoomThreadActive == "waiting")
             {
-                lock (this.delayZoomThreadActive)
+                lock (this.delayZoomLock)
                 {
                     if (this.delayZoomThreadActive.Length > 0)
                     {
@@ -404,7 +402,7 @@ namespace QSort
         {
             if (this.delayZoomThreadActive.Length > 0)
             {
-                lock (this.delayZoomThreadActive)
+                lock (this.delayZoomLock)
                 {
                     if (this.delayZoomThreadActive.Length > 0)
                     {
@@ -430,7 +428,7 @@ namespace QSort
         private void DoDelayedZoom()
         {
             DateTime time;
-            lock(this.delayZoomThreadActive)
+            lock(this.delayZoomLock)
             {
                 if (this.delayZoomThreadActive.Length > 0)
                 {
@@ -438,9 +436,10 @@ namespace QSort
                     do
                     {
                         // Overwrites a "restart" seen on the previous pass, so each movement
-                        // restarts the delay only once.
+                        // restarts the delay only once. The lock is released only while waiting,
+                        // so a "cancel" is always seen before this line runs again.
                         this.delayZoomThreadActive = "waiting";
-                        Thread.Sleep(50);
+                        Monitor.Wait(this.delayZoomLock, 50);
                         if (this.delayZoomThreadActive == "restart")
                         {
                             time = DateTime.Now;

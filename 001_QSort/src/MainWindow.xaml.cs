@@ -72,6 +72,9 @@ namespace QSort
         private List<Card> area2CentreCards = new List<Card>();
         private List<Card> area2RightCards = new List<Card>();
 
+        // Cards made from the topic's statements; a statement that fails to load has none
+        private int cardCount = 0;
+
         private bool area1Hidden = false;
         private bool area2Hidden = false;
 
@@ -122,6 +125,9 @@ namespace QSort
             {
                 QsortPCL.Logging.Instance.error("Error loading DAOs: {0}", exc.Message);
                 MessageBox.Show(this, "Error opening QSort application storage. Please contact the the QSort administrator before continuing", "QSort Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                // Nothing can run without the stores, so the program closes.
+                Application.Current.Shutdown();
+                return;
             }
 
             QsortPCL.Logging.Instance.info("Application startup. {0} local topic files found", localTopicDAO.list().Count);
@@ -382,6 +388,9 @@ namespace QSort
                             MessageBox.Show("Problem with statement " + statement.Id + "\r\n" + e.Message, "Q Sort Error", MessageBoxButton.OK, MessageBoxImage.Error);
                         }
                     }
+
+                    // Every card loaded sits in area 1 at this point
+                    cardCount = area1Cards.Count;
 
                     // Set the qsortArea config from the topic choice
                     this.qsortArea.Topic = topic;
@@ -846,7 +855,7 @@ namespace QSort
                 if (area2Grid.Height.Value < area3Grid.Height.Value / 3) // Only 3 rows to the top
                 {
                     GridLengthAnimation animation_resize = new GridLengthAnimation();
-                    animation_resize.From = area1Grid.Width;
+                    animation_resize.From = area2Grid.Height;
                     animation_resize.To = new GridLength(area3Grid.Height.Value, GridUnitType.Star);
                     animation_resize.Duration = new Duration(TimeSpan.FromSeconds(1));
                     animation_resize.Completed += new EventHandler(animation_resize_Completed);
@@ -887,7 +896,7 @@ namespace QSort
                 if (area2Grid.Height.Value < area3Grid.Height.Value / 3)
                 {
                     GridLengthAnimation animation_resize = new GridLengthAnimation();
-                    animation_resize.From = area1Grid.Width;
+                    animation_resize.From = area2Grid.Height;
                     animation_resize.To = new GridLength(area3Grid.Height.Value, GridUnitType.Star);
                     animation_resize.Duration = new Duration(TimeSpan.FromSeconds(1));
                     animation_resize.Completed += new EventHandler(animation_resize_Completed);
@@ -955,9 +964,9 @@ namespace QSort
                 storyboard.Begin(this);
             }
 
-            // The prompt appears only when every statement of the topic sits in the three rough
+            // The prompt appears only when every card loaded for the topic sits in the three rough
             // sort lists.
-            if ((area2LeftCards.Count + area2CentreCards.Count + area2RightCards.Count) == topic.Statements.Count)
+            if ((area2LeftCards.Count + area2CentreCards.Count + area2RightCards.Count) == cardCount)
             {
                 Panel.SetZIndex(cardsRemainingArea2, 10);
                 Canvas.SetLeft(cardsRemainingArea2, (area2.ActualWidth / 2) - (cardsRemainingArea2.ActualWidth / 2));
@@ -1169,14 +1178,16 @@ namespace QSort
                 // The bundled schema is added under its own target namespace.
                 settings.Schemas.Add(null, schemaPackageFolder + "\\" + "topic-v1.xsd");
 
-                XmlReader reader = XmlReader.Create(dlg.FileName, settings);
-                // Errors are collected by settings_ValidationEventHandler while the reader walks
-                // the whole file.
-                xmlValidationErrors = "";
-                // Reading every node is what triggers the validation callbacks; the nodes
-                // themselves are not used.
-                while (reader.Read())
+                using (XmlReader reader = XmlReader.Create(dlg.FileName, settings))
                 {
+                    // Errors are collected by settings_ValidationEventHandler while the reader
+                    // walks the whole file.
+                    xmlValidationErrors = "";
+                    // Reading every node is what triggers the validation callbacks; the nodes
+                    // themselves are not used.
+                    while (reader.Read())
+                    {
+                    }
                 }
 
                 // Display any errors to the user
@@ -1243,8 +1254,11 @@ namespace QSort
             // Called once when startup, to configure the app
             InitialiseApp();
 
-            // Select topic XML file
-            UserSelectTopic();
+            // Select topic XML file, unless the stores could not be opened and the program closes
+            if (resultManager != null)
+            {
+                UserSelectTopic();
+            }
         }
 
         /// <summary>
@@ -1693,13 +1707,13 @@ namespace QSort
 
             if (submitResultsWindow.Submitted)
             {        
-                // OK shuts the application down; Cancel keeps it open with the test marked as
-                // submitted.
+                // Marked as submitted first, so closing does not ask about unsaved work. OK shuts
+                // the application down; Cancel keeps it open.
+                this.submitted = true;   
+
                 if (MessageBoxResult.OK == MessageBox.Show("Test finished. Press OK to exit", "Complete", MessageBoxButton.OKCancel, MessageBoxImage.Information)){
                     Application.Current.Shutdown();
                 }
-
-                this.submitted = true;   
             }           
         }
 
@@ -1816,9 +1830,8 @@ namespace QSort
             var encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(bitmap));
             string path = dataLocation + Path.DirectorySeparatorChar + SCREENSHOT_FILE_NAME;
-            // OpenOrCreate does not truncate, so a smaller new image leaves old bytes after it at
-            // the end of the file.
-            FileStream stream = System.IO.File.Open(path, FileMode.OpenOrCreate);
+            // Create empties an existing file, so no bytes of an earlier, larger image remain.
+            FileStream stream = System.IO.File.Open(path, FileMode.Create);
             encoder.Save(stream);
             stream.Close();
 

@@ -156,7 +156,8 @@ namespace QSort
             {
                 try
                 {
-                    RemoteResultDAO.Create(r, true);
+                    // Without the overwrite flag, so a result the server holds is never replaced.
+                    RemoteResultDAO.Create(r);
                     Logging.Instance.info("Submitted new result for user {0}, topic {1} (id={2})", r.User.Id, r.TopicId, r.Id);
                     purged++;
                     // Resetting the counter on each success means only two failures in a row stop
@@ -167,6 +168,11 @@ namespace QSort
                 catch (DAOItemExistsException)
                 {
 
+                    Logging.Instance.info("Result already submitted. Ignoring (id={0})", r.Id);
+                }
+                catch (DAOResultAlreadyExistsException)
+                {
+                    // The server holds a result of this user for this topic, such as its revision.
                     Logging.Instance.info("Result already submitted. Ignoring (id={0})", r.Id);
                 }
                 catch (Exception e)

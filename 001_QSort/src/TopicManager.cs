@@ -43,8 +43,8 @@ namespace QSort
         }
 
         /// <summary>
-        /// Set by CancelAllDownloads and checked before each resource download. Every asynchronous
-        /// SaveRemoteResources call sets it back to false.
+        /// Set by CancelAllDownloads and checked before each resource download. Every GetTopic and
+        /// RetrieveTopics call sets it back to false.
         /// </summary>
         private bool cancel = false;
 
@@ -226,6 +226,11 @@ namespace QSort
             // arrive through the download events, not through return values.
             foreach (Topic topic in topics)
             {
+                // GetTopic clears the flag, so a cancel is acted on here before the next topic.
+                if (cancel)
+                {
+                    throw new Exception("Download cancelled");
+                }
                 this.GetTopic(topic.Id, asynchronous);
             }
         }
@@ -240,6 +245,7 @@ namespace QSort
         /// <returns>The topic or a call to the event parameters if asynchronoincally invoked (in which case you will get null)</returns>
         public Topic GetTopic(string id, bool asynchronous)
         {
+            cancel = false;
             // The server copy wins whenever it can be read. Only a failed or skipped server read
             // falls through to the local copy.
             Topic topic = null;
@@ -475,7 +481,6 @@ namespace QSort
         {
             if (asynchronous)
             {
-                cancel = false;
                 // The recursive call with asynchronous set to false does the real work on a pool
                 // thread. Any failure, including cancellation, is reported through DownloadError
                 // rather than thrown, and all events are raised on that pool thread.
@@ -543,8 +548,10 @@ namespace QSort
                 if ((!file.Exists) || (file.LastWriteTime < resource.LastModified) || (file.Length != resource.Size))
                 {
                     Directory.CreateDirectory(file.DirectoryName);
-                    WebClient client = new WebClient();
-                    client.DownloadFile(resource.Uri, fileName);
+                    using (WebClient client = new WebClient())
+                    {
+                        client.DownloadFile(resource.Uri, fileName);
+                    }
                 }
 
                 // Skipped files still count toward progress, so the total reaches 1.0 whether or

@@ -48,31 +48,32 @@ namespace QSort
         }
 
         /// <summary>
-        /// The force flag is never read, so a result file that already exists is always refused.
+        /// A result file that already exists is refused, unless force is set, when it is
+        /// overwritten.
         /// </summary>
         public void Create(Result element, bool force)
         {
             // The id goes straight into the file name, so path characters in it would point
             // outside the results folder.
             String filePath = GetDataFolder() + element.Id + DEFAULT_FILE_EXT;
-            if (File.Exists(filePath))
+            if (!force && File.Exists(filePath))
             {
                 throw new DAOItemExistsException("Result file already exists for " + element.Id);
             }
 
-            // Create the file
-            using (FileStream stream = new FileStream(filePath, FileMode.CreateNew, FileAccess.Write))
+            // The type is checked before the file is opened, so a non-XML result leaves no file
+            // behind.
+            if (element is XMLResult)
             {
-                // The file is opened before the type check, so a non-XML result leaves an empty
-                // file that blocks a later Create with the same id.
-                if (element is XMLResult)
+                // Create the file
+                using (FileStream stream = new FileStream(filePath, force ? FileMode.Create : FileMode.CreateNew, FileAccess.Write))
                 {
                     ((XMLResult)element).Write(stream);
                 }
-                else
-                {
-                    throw new DAOFatalException("Error Creating result file as it was not in XML format");
-                }
+            }
+            else
+            {
+                throw new DAOFatalException("Error Creating result file as it was not in XML format");
             }
 
         }
@@ -104,25 +105,24 @@ namespace QSort
         {
             // Id is turned into a string here because FindFile builds the file name from text.
             String path = FindFile(element.Id.ToString());
-            // Truncate empties the file on opening; if Write fails or the result is not XML, the
-            // earlier content is gone.
-            using (FileStream stream = new FileStream(path, FileMode.Truncate, FileAccess.Write))
+            // The result is written to memory first, so the file is emptied only once the new
+            // content is ready; a failed write or a non-XML result keeps the stored one.
+            MemoryStream stream = new MemoryStream();
+            if (element is XMLResult)
             {
-                if (element is XMLResult)
+                try
                 {
-                    try
-                    {
-                        ((XMLResult)element).Write(stream);
-                    }
-                    catch (Exception e)
-                    {
-                        throw new DAOFatalException("Error updating result file " + path + ": " + e.Message);
-                    }
+                    ((XMLResult)element).Write(stream);
+                    File.WriteAllBytes(path, stream.ToArray());
                 }
-                else
+                catch (Exception e)
                 {
-                    throw new DAOFatalException("Error updating result file as it was not in XML format");
+                    throw new DAOFatalException("Error updating result file " + path + ": " + e.Message);
                 }
+            }
+            else
+            {
+                throw new DAOFatalException("Error updating result file as it was not in XML format");
             }
         }
 

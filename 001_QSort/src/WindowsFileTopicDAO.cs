@@ -62,20 +62,20 @@ namespace QSort
                 throw new DAOItemExistsException("Topic file already exists for " + element.Id);
             }
 
-            // Create the file
-            using (FileStream stream = new FileStream(filePath, FileMode.CreateNew, FileAccess.Write))
+            // The type is checked before the file is opened, so a non-XML topic leaves no file
+            // behind.
+            if (element is XMLTopic)
             {
-                // The file is opened before the type check, so a non-XML topic leaves an empty
-                // file behind and a later Create for the same id is refused as a duplicate.
-                if (element is XMLTopic)
+                // Create the file
+                using (FileStream stream = new FileStream(filePath, FileMode.CreateNew, FileAccess.Write))
                 {
                     ((XMLTopic)element).SetMediaLocation(GetResourcePath(null));
                     ((XMLTopic)element).Write(stream);
                 }
-                else
-                {
-                    throw new DAOFatalException("Error Creating topic file as it was not in XML format");
-                }
+            }
+            else
+            {
+                throw new DAOFatalException("Error Creating topic file as it was not in XML format");
             }
 
         }
@@ -102,25 +102,24 @@ namespace QSort
         public void Update(Topic element)
         {
             String path = FindFile(element.Id);
-            // Truncate empties the file as soon as it opens; if Write then fails or the topic is
-            // not XML, the stored topic is lost.
-            using (FileStream stream = new FileStream(path, FileMode.Truncate, FileAccess.Write))
+            // The topic is written to memory first, so the file is emptied only once the new
+            // content is ready; a failed write or a non-XML topic keeps the stored one.
+            MemoryStream stream = new MemoryStream();
+            if (element is XMLTopic)
             {
-                if (element is XMLTopic)
+                try
                 {
-                    try
-                    {
-                        ((XMLTopic)element).Write(stream);
-                    }
-                    catch (Exception e)
-                    {
-                        throw new DAOFatalException("Error writing topic file " + path + ": " + e.Message);
-                    }
+                    ((XMLTopic)element).Write(stream);
+                    File.WriteAllBytes(path, stream.ToArray());
                 }
-                else
+                catch (Exception e)
                 {
-                    throw new DAOFatalException("Error updating topic file as it was not in XML format");
+                    throw new DAOFatalException("Error writing topic file " + path + ": " + e.Message);
                 }
+            }
+            else
+            {
+                throw new DAOFatalException("Error updating topic file as it was not in XML format");
             }
         }
 

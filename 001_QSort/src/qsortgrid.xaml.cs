@@ -658,6 +658,7 @@ namespace QSort
         
         private Card card;
         private string animationDelayStartThreadActive = "";
+        private readonly object animationDelayLock = new object();
         private bool ignoreNextCardLeave;
         private System.Threading.Thread animationDelayStartThread;
         private bool ignoreNextExit;
@@ -696,13 +697,12 @@ namespace QSort
             Rectangle.StrokeDashArray = new System.Windows.Media.DoubleCollection(new double[] { 1, 1 });
             Rectangle.Fill = new SolidColorBrush(Colors.Gray);
 
-            // The string is used both as a "timer running" flag and as the lock object. The lock
-            // is taken on the current instance, and that instance is replaced inside the lock. The
-            // first check skips the lock when a timer is already running, and the second check
-            // stops two entries from both starting a timer.
+            // The string is used as a "timer running" flag, guarded by this slot's own lock
+            // object. The first check skips the lock when a timer is already running, and the
+            // second check stops two entries from both starting a timer.
             if (animationDelayStartThreadActive.Length == 0)
             {
-                lock (animationDelayStartThreadActive)
+                lock (animationDelayLock)
                 {
                     if (animationDelayStartThreadActive.Length == 0)
                     {
@@ -725,7 +725,7 @@ namespace QSort
         private void DoDelayedDragEnter(object draggedCard)
         {
             System.Threading.Thread.Sleep(500);
-            lock (animationDelayStartThreadActive)
+            lock (animationDelayLock)
             {
                 if (animationDelayStartThreadActive.Length > 0)
                 {
@@ -747,26 +747,31 @@ namespace QSort
                 if (card != null && draggedCard != null && draggedCard != card)
                 {
                     // A leave during the 500 ms delay ends the delay and leaves the slot's card
-                    // where it was, because it was never moved.
+                    // where it was, because it was never moved; the slot itself is still restored
+                    // below.
+                    bool delayEnded = false;
                     if (animationDelayStartThreadActive.Length > 0)
                     {
-                        lock (animationDelayStartThreadActive)
+                        lock (animationDelayLock)
                         {
                             if (animationDelayStartThreadActive.Length > 0)
                             {
                                 animationDelayStartThreadActive = "";
-                                return;
+                                delayEnded = true;
                             }
                         }
                     }
 
                     // The zoom block is cleared before UnZoom so the card can go back to its
                     // normal size, then it returns to its stored position.
-                    card.PreventZoom = false;
-                    card.UnZoom();
+                    if (!delayEnded)
+                    {
+                        card.PreventZoom = false;
+                        card.UnZoom();
 
-                    Canvas.SetLeft(card, OriginalLeft);
-                    Canvas.SetTop(card, OriginalTop);
+                        Canvas.SetLeft(card, OriginalLeft);
+                        Canvas.SetTop(card, OriginalTop);
+                    }
                 }
 
                 Rectangle.StrokeThickness = 1;

@@ -175,6 +175,13 @@ namespace QSort.Tests
             Assert.Equal(2, manager.PurgeResults());
             Assert.Equal(two.User.Id, StoredResult(server.ResultsFolder, two.Id).User.Id);
             Assert.Equal(0, manager.PurgeResults());
+
+            // A result the server replaced with a revised one is skipped, not sent over it.
+            manager.OnlineMode = true;
+            XMLResult revised = TestData.NewResult(one.User.Id, "community-garden");
+            manager.SaveResult(revised, true);
+            Assert.Equal(0, manager.PurgeResults());
+            Assert.True(File.Exists(Path.Combine(server.ResultsFolder, revised.Id + ".xml")));
         }
 
         [Fact]

@@ -29,6 +29,8 @@ namespace QSort.Tests
             result.User.Firstname = "Ana";
             result.User.Orgainsiation = "Lot 4";
             result.SubmissionTime = new DateTime(2026, 12, 1, 9, 21, 0, DateTimeKind.Utc);
+            // An answer without text is written as an empty element.
+            result.SurveyResponses.Add(new SurveyResponse());
 
             XMLResult copy = RoundTrip(result);
 

@@ -52,18 +52,18 @@ namespace QsortPCL.Dao
                 content = sr.ReadToEnd();
             }
 
-            var client = new HttpClient() { BaseAddress = new Uri(apiUri) };
-
             // Posts to "1/results/{Id}" and adds "?force=true" only when force is set. .Result
             // blocks until the reply arrives.
-            var response = client.PostAsync(APIVersion + "/results/" + result.Id + (force ? "?force=true" : ""), new StringContent(content)).Result;
-
-            // oh no... an exception!
-            if (!response.IsSuccessStatusCode)
+            using (var client = new HttpClient() { BaseAddress = new Uri(apiUri) })
+            using (var response = client.PostAsync(APIVersion + "/results/" + result.Id + (force ? "?force=true" : ""), new StringContent(content)).Result)
             {
-                StreamReader sr = new StreamReader(response.Content.ReadAsStreamAsync().Result);
-                // QSortError throws on every path, so a failed request never returns normally.
-                QSortError(sr.ReadToEnd());
+                // oh no... an exception!
+                if (!response.IsSuccessStatusCode)
+                {
+                    StreamReader sr = new StreamReader(response.Content.ReadAsStreamAsync().Result);
+                    // QSortError throws on every path, so a failed request never returns normally.
+                    QSortError(sr.ReadToEnd());
+                }
             }
         }
 
@@ -95,16 +95,16 @@ namespace QsortPCL.Dao
                 content = sr.ReadToEnd();
             }
 
-            var client = new HttpClient() { BaseAddress = new Uri(apiUri) };
-
             // Same body as Create but sent with PUT, and without the force flag.
-            var response = client.PutAsync(APIVersion + "/results/" + result.Id, new StringContent(content)).Result;
-
-            // oh no... an exception!
-            if (!response.IsSuccessStatusCode)
+            using (var client = new HttpClient() { BaseAddress = new Uri(apiUri) })
+            using (var response = client.PutAsync(APIVersion + "/results/" + result.Id, new StringContent(content)).Result)
             {
-                StreamReader sr = new StreamReader(response.Content.ReadAsStreamAsync().Result);
-                QSortError(sr.ReadToEnd());
+                // oh no... an exception!
+                if (!response.IsSuccessStatusCode)
+                {
+                    StreamReader sr = new StreamReader(response.Content.ReadAsStreamAsync().Result);
+                    QSortError(sr.ReadToEnd());
+                }
             }
         }
 

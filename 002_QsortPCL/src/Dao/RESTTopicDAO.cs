@@ -2,6 +2,7 @@ using QsortPCL.Data;
 using QsortPCL.Data.Xml;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using System.Xml.Linq;
@@ -58,26 +59,26 @@ namespace QsortPCL.Dao
 
         public Topic Read(string id)
         {
-            var client = new HttpClient() { BaseAddress = new Uri(apiUri) };
-
             // .Result blocks until the reply arrives.
-            var response = client.GetAsync(APIVersion + "/topics/" + id).Result;
-
-            // oh no... an exception!
-            if (!response.IsSuccessStatusCode)
+            using (var client = new HttpClient() { BaseAddress = new Uri(apiUri) })
+            using (var response = client.GetAsync(APIVersion + "/topics/" + id).Result)
             {
-                StreamReader sr = new StreamReader(response.Content.ReadAsStreamAsync().Result);
-                // QSortError throws on every path, so the code below runs only on success.
-                QSortError(sr.ReadToEnd());
-            }
+                // oh no... an exception!
+                if (!response.IsSuccessStatusCode)
+                {
+                    StreamReader sr = new StreamReader(response.Content.ReadAsStreamAsync().Result);
+                    // QSortError throws on every path, so the code below runs only on success.
+                    QSortError(sr.ReadToEnd());
+                }
 
-            XMLTopic topic = new XMLTopic();
-            // Id is taken from the request argument, not from the response, and the media location
-            // is set before parsing.
-            topic.Id = id;
-            topic.SetMediaLocation(GetResourcePath(topic));
-            topic.Parse(response.Content.ReadAsStreamAsync().Result);
-            return topic;
+                XMLTopic topic = new XMLTopic();
+                // Id is taken from the request argument, not from the response, and the media
+                // location is set before parsing.
+                topic.Id = id;
+                topic.SetMediaLocation(GetResourcePath(topic));
+                topic.Parse(response.Content.ReadAsStreamAsync().Result);
+                return topic;
+            }
         }
 
         public void Update(Topic element)
@@ -92,19 +93,19 @@ namespace QsortPCL.Dao
 
         public List<Topic> list()
         {
-            var client = new HttpClient() { BaseAddress = new Uri(apiUri) };
-
-            var response = client.GetAsync(APIVersion + "/topics").Result;
-
-            // oh no... an exception!
-            if (!response.IsSuccessStatusCode)
+            using (var client = new HttpClient() { BaseAddress = new Uri(apiUri) })
+            using (var response = client.GetAsync(APIVersion + "/topics").Result)
             {
-                StreamReader sr = new StreamReader(response.Content.ReadAsStreamAsync().Result);
-                QSortError(sr.ReadToEnd());
-            }
+                // oh no... an exception!
+                if (!response.IsSuccessStatusCode)
+                {
+                    StreamReader sr = new StreamReader(response.Content.ReadAsStreamAsync().Result);
+                    QSortError(sr.ReadToEnd());
+                }
 
-            // The list comes entirely from the response body.
-            return XMLTopic.ParseTopics(response.Content.ReadAsStreamAsync().Result);
+                // The list comes entirely from the response body.
+                return XMLTopic.ParseTopics(response.Content.ReadAsStreamAsync().Result);
+            }
         }
 
         /// <summary>
@@ -113,18 +114,19 @@ namespace QsortPCL.Dao
         /// </summary>
         public List<MediaElement> listResource(Topic element)
         {
-            var client = new HttpClient() { BaseAddress = new Uri(apiUri) };
-
-            var response = client.GetAsync(APIVersion + "/topics/" + element.Id + "/resources").Result;
-
-            // oh no... an exception!
-            if (!response.IsSuccessStatusCode)
+            XDocument xdoc;
+            using (var client = new HttpClient() { BaseAddress = new Uri(apiUri) })
+            using (var response = client.GetAsync(APIVersion + "/topics/" + element.Id + "/resources").Result)
             {
-                StreamReader sr = new StreamReader(response.Content.ReadAsStreamAsync().Result);
-                QSortError(sr.ReadToEnd());
-            }
+                // oh no... an exception!
+                if (!response.IsSuccessStatusCode)
+                {
+                    StreamReader sr = new StreamReader(response.Content.ReadAsStreamAsync().Result);
+                    QSortError(sr.ReadToEnd());
+                }
 
-            XDocument xdoc = XDocument.Load(response.Content.ReadAsStreamAsync().Result);
+                xdoc = XDocument.Load(response.Content.ReadAsStreamAsync().Result);
+            }
 
             List<MediaElement> list = new List<MediaElement>();
             // A body whose root is not <resources> yields an empty list rather than an error.
@@ -154,9 +156,8 @@ namespace QsortPCL.Dao
                     resource = e.Element("lastModifiedTime");
                     if (resource != null)
                     {
-                        // DateTime.Parse uses the current culture, so the same text can give
-                        // different dates on different devices.
-                        image.LastModified = DateTime.Parse(resource.Value.Trim());
+                        // Read with the invariant culture, so every device reads the same date.
+                        image.LastModified = DateTime.Parse(resource.Value.Trim(), CultureInfo.InvariantCulture);
                     }
 
                     list.Add(image);

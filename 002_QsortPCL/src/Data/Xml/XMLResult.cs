@@ -166,7 +166,7 @@ namespace QsortPCL.Data.Xml
                     XElement response = new XElement(ns + "response", new XAttribute("questionid", surveyResponse.QuestionId));
                     // A null Text leaves the response element empty, so it reads back as an empty
                     // string.
-                    response.Value = surveyResponse.Text;
+                    response.Value = surveyResponse.Text ?? "";
                     xSurvey.Add(response);
                 }
                 xResult.Add(xSurvey);

@@ -130,8 +130,12 @@ namespace QsortPCL.Data.Xml
             XDocument xml = XDocument.Load(xmlStream);
             Parse(xml);
 
-            // calculting the checksum
-            xmlStream.Seek(0, System.IO.SeekOrigin.Begin);
+            // calculting the checksum; the stream is not read again, so one that cannot seek is
+            // left as it is
+            if (xmlStream.CanSeek)
+            {
+                xmlStream.Seek(0, System.IO.SeekOrigin.Begin);
+            }
             // Runs after parsing because the checksum is built from the parsed consent, statement
             // and question texts, not from the raw bytes.
             CalculateChecksum(xmlStream);
@@ -278,7 +282,7 @@ namespace QsortPCL.Data.Xml
                     else
                     {
                         question = new XElement(ns + "question");
-                        question.Value = surveyQuestion.Text;
+                        question.Value = surveyQuestion.Text ?? "";
                     }
 
                     question.Add(new XAttribute("id", surveyQuestion.Id));
