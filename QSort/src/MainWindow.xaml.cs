@@ -154,7 +154,7 @@ namespace QSort
             resultManager.OnlineMode = MenuItemOnlineMode.IsChecked;
         }
 
-        private void MainWindow_ValicationError(object sender, ValidationEventArgs e)
+        private void MainWindow_ValidationError(object sender, ValidationEventArgs e)
         {
             MessageBox.Show("Topic file error: " + e.Exception.Message + "\r\nLine: " + e.Exception.LineNumber + "Pos: " + e.Exception.LinePosition);
             QsortPCL.Logging.Instance.warn("Topic file error: " + e.Exception.Message + "\r\nLine: " + e.Exception.LineNumber + "Pos: " + e.Exception.LinePosition);

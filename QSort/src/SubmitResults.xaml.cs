@@ -177,7 +177,7 @@ namespace QSort
             no.Margin = margin;
             no.Content = "no";
             no.GroupName = yes.GroupName;
-            no.Checked += new RoutedEventHandler(rbn_Checked);
+            no.Checked += new RoutedEventHandler(yestext_CheckedNo);
             selection.Children.Add(no);
 
             question.Children.Add(selection);
@@ -231,7 +231,7 @@ namespace QSort
         /// Walks up from the radio button to its question panel, which relies on the nesting built
         /// in formatYesTextSurvey, and hides the explanation box. The typed text is kept.
         /// </summary>
-        private void rbn_Checked(object sender, RoutedEventArgs e)
+        private void yestext_CheckedNo(object sender, RoutedEventArgs e)
         {
             RadioButton btn = (RadioButton)sender;
             StackPanel binder = (StackPanel)btn.Parent;

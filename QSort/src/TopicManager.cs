@@ -19,9 +19,9 @@ namespace QSort
     /// </summary>
     public class TopicManager
     {
-        public TopicManager(TopicDAO localCategaryDao, TopicDAO remoteTopicDao)
+        public TopicManager(TopicDAO localTopicDao, TopicDAO remoteTopicDao)
         {
-            this.LocalTopicDAO = localCategaryDao;
+            this.LocalTopicDAO = localTopicDao;
             this.RemoteTopicDAO = remoteTopicDao;
             // Starts in online mode, so the first lookups try the server before the local store.
             this.OnlineMode = true;

@@ -147,9 +147,8 @@ namespace QSort
                 topicButton.Content = topic.Title;
                 topicButton.Margin = new Thickness(5.0);
                 topicButton.ToolTip = topic.Description;
-                // Stores the whole topic object on the button, despite the accessor names, so a
-                // click needs no lookup.
-                ButtonTopicHolder.SetId(topicButton, topic);
+                // Stores the whole topic object on the button, so a click needs no lookup.
+                ButtonTopicHolder.SetTopic(topicButton, topic);
                 topicButton.Click += this.topicButton_Click;
                 topicPanel.Children.Add(topicButton);
             }
@@ -160,8 +159,8 @@ namespace QSort
         private void categoryButton_Click(object sender, RoutedEventArgs e)
         {
             Button senderButton = (Button)sender;
-            List<Topic> Topics = ButtonCategoryHolder.GetTopics(senderButton);
-            this.DisplayTopics(Topics);
+            List<Topic> topics = ButtonCategoryHolder.GetTopics(senderButton);
+            this.DisplayTopics(topics);
             
         }
 
@@ -169,7 +168,7 @@ namespace QSort
         {
             Button senderButton = (Button)sender;
             // Topic stays null if the window is closed with Escape, so callers must check it.
-            this.Topic = ButtonTopicHolder.GetId(senderButton);
+            this.Topic = ButtonTopicHolder.GetTopic(senderButton);
             this.Close();
         }
 
@@ -180,17 +179,16 @@ namespace QSort
         public class ButtonTopicHolder
         {
             /// <summary>
-            /// The attached property is registered as "topic", but its accessors are named GetId
-            /// and SetId. It carries the whole topic object.
+            /// Carries the whole topic object.
             /// </summary>
             public static readonly DependencyProperty TopicProperty = DependencyProperty.RegisterAttached("topic", typeof(QsortPCL.Data.Topic), typeof(ButtonTopicHolder), new FrameworkPropertyMetadata((QsortPCL.Data.Topic)null));
 
-            public static QsortPCL.Data.Topic GetId(DependencyObject d)
+            public static QsortPCL.Data.Topic GetTopic(DependencyObject d)
             {
                 return (QsortPCL.Data.Topic)d.GetValue(TopicProperty);
             }
 
-            public static void SetId(DependencyObject d, QsortPCL.Data.Topic value)
+            public static void SetTopic(DependencyObject d, QsortPCL.Data.Topic value)
             {
                 d.SetValue(TopicProperty, value);
             }

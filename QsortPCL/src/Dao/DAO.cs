@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using U = QsortPCL.Data;
+using QsortPCL.Data;
 
 namespace QsortPCL.Dao
 {
@@ -20,21 +20,21 @@ namespace QsortPCL.Dao
         List<T> list();
     }
 
-    public interface ResultDAO : DAO<U.Result>
+    public interface ResultDAO : DAO<Result>
     {
         /// <summary>
         /// force selects a different create behaviour from the plain Create.
         /// </summary>
-        void Create(U.Result element, bool force);
+        void Create(Result element, bool force);
     }
 
-    public interface TopicDAO : DAO<U.Topic>
+    public interface TopicDAO : DAO<Topic>
     {
-        List<U.MediaElement> listResource(U.Topic element);
+        List<MediaElement> listResource(Topic element);
 
         /// <summary>
         /// Gives the location where a topic's media files are kept.
         /// </summary>
-        String GetResourcePath(U.Topic topic);
+        String GetResourcePath(Topic topic);
     }
 }
