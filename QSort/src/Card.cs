@@ -108,7 +108,6 @@ namespace QSort
             this.Width = DEFAULT_WIDTH;
             this.Height = DEFAULT_HEIGHT;
 
-            var stmtAreaPosition = VisualTreeHelper.GetOffset(this);
             // Zero in originalLeft or originalTop means no position was stored, so the card stays
             // where it is on that axis.
             if (this.originalLeft != 0)

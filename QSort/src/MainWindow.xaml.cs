@@ -489,14 +489,12 @@ namespace QSort
             }
 
             // Set the card layout
-            Card temp = new Card();
-
             // The side padding grows with height but never drops below 15; for a 600 pixel high
             // area it is max(15, 12) = 15.
             double sidepad = Math.Max(15.0, (area1.ActualHeight / 50));
             // Step between cards. Example: height 600, padding 15, card height 100 and 10 cards
             // give (600 - 30 - 100) / 10 = 47. With no cards this is infinity but no loop runs.
-            double ypad = (area1.ActualHeight - sidepad * 2 - temp.Height) / cardCanvasPositions.Count;
+            double ypad = (area1.ActualHeight - sidepad * 2 - Card.DEFAULT_HEIGHT) / cardCanvasPositions.Count;
             double y = ypad;
             // x and xpad start at the same step as y, so the diagonal layouts move right and down
             // at the same rate.
@@ -632,14 +630,12 @@ namespace QSort
                 }
             }
 
-            // A throwaway Card is built only to read the default card height.
-            Card temp = new Card();
             for (int z = 0; z < zones.Count; z++)
             {
                 double sidepad = Math.Max(15.0, (area2.ActualHeight / 50));
                 // Same spacing rule as area 1, worked out separately for each zone, so a zone with
                 // fewer cards spreads them further apart.
-                double ypad = (area2.ActualHeight - sidepad * 2 - temp.Height) / zones[z].Count;
+                double ypad = (area2.ActualHeight - sidepad * 2 - Card.DEFAULT_HEIGHT) / zones[z].Count;
                 double y = ypad;
 
                 double zoneWidth = 0;
@@ -1820,11 +1816,9 @@ namespace QSort
             QsortPCL.Logging.Instance.info("User is requesting help. Preparing email.");
 
             // We produce a screenshot of the window to be emailed to support
-            var visual = this as Visual;
-
             // Snapshot of the screen
             var bitmap = new RenderTargetBitmap((int)this.ActualWidth, (int)this.ActualHeight, 96, 96, PixelFormats.Default);
-            bitmap.Render(visual);
+            bitmap.Render(this);
 
             // Save it out to disk
             var encoder = new PngBitmapEncoder();

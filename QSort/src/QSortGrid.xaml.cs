@@ -81,7 +81,7 @@ namespace QSort
                         var card = columns[column].items[i].Card;
                         if (card != null)
                         {
-                            cards.Add(columns[column].items[i].Card);
+                            cards.Add(card);
                         }
                     }
                 }
@@ -269,7 +269,7 @@ namespace QSort
                         // The neutral label goes on the middle column. With an even count this is
                         // the right of the two middle columns, and with only 1 column it replaces
                         // the disagree label.
-                        if (c == (int)layout.Columns.Count / 2)
+                        if (c == layout.Columns.Count / 2)
                         {
                             // add new neutral label
                             TextBlock iconLabel = new TextBlock();
@@ -898,8 +898,6 @@ namespace QSort
         private void AnimateCardAway(Card c)
         {
             double ANIMATION_SECONDS = 0.3;
-
-            Vector v = VisualTreeHelper.GetOffset(c);
 
             Storyboard s = new Storyboard();
             // With FillBehavior.Stop the height goes back to its base value when the animation

@@ -57,7 +57,7 @@ namespace QSort
 		{
 			this.InitializeComponent();
             defaultInputBorderBrush = id.BorderBrush;
-            defaultBackgroundBrush = (Brush)id.Background;
+            defaultBackgroundBrush = id.Background;
             uiToQuestionMap = new Dictionary<StackPanel, SurveyQuestion>();
             Submitted = false;
 		}

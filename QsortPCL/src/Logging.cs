@@ -14,7 +14,6 @@ namespace QsortPCL
         private static volatile Logging instance;
         private static object syncRoot = new Object();
         private static readonly object syncWriter = new object();
-        private static TextWriter w;
         
         private Logging() { }
 
