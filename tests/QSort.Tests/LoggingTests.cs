@@ -5,7 +5,7 @@ using Xunit;
 namespace QSort.Tests
 {
     /// <summary>
-    /// L5: the shared log writes only what its level lets through.
+    /// The shared log writes only what its level lets through.
     /// </summary>
     public class LoggingTests
     {

@@ -10,8 +10,8 @@ using Xunit;
 namespace QSort.Tests
 {
     /// <summary>
-    /// D2, D3, D7, D9 and D10: the program's managers joined to the file stores and the REST
-    /// stores as MainWindow.InitialiseDAOs joins them.
+    /// The program's managers joined to the file stores and the REST stores as
+    /// MainWindow.InitialiseDAOs joins them.
     /// </summary>
     [Collection("server")]
     public class ManagerTests

@@ -9,7 +9,7 @@ using Xunit;
 namespace QSort.Tests
 {
     /// <summary>
-    /// L3 and L4: the REST DAOs against the survey server stand-in.
+    /// The REST DAOs against the survey server stand-in.
     /// </summary>
     [Collection("server")]
     public class RestTests

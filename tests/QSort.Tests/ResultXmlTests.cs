@@ -9,7 +9,7 @@ using Xunit;
 namespace QSort.Tests
 {
     /// <summary>
-    /// L2: results written and read by XMLResult.
+    /// Results written and read by XMLResult.
     /// </summary>
     public class ResultXmlTests
     {

@@ -10,7 +10,7 @@ using Xunit;
 namespace QSort.Tests
 {
     /// <summary>
-    /// D11: schema/topic-v1.xsd, used as MainWindow.ValidateTopicsXML uses it.
+    /// schema/topic-v1.xsd, used as MainWindow.ValidateTopicsXML uses it.
     /// </summary>
     public class SchemaTests
     {

@@ -10,7 +10,7 @@ using Xunit;
 namespace QSort.Tests
 {
     /// <summary>
-    /// L1: topic files read and written by XMLTopic.
+    /// Topic files read and written by XMLTopic.
     /// </summary>
     public class TopicXmlTests
     {
