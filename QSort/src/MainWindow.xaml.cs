@@ -82,8 +82,8 @@ namespace QSort
 
         private string xmlValidationErrors;
 
-        public static readonly DependencyProperty IsMenuVisibileProperty =
-            DependencyProperty.Register("IsMenuVisibile", typeof(Boolean), typeof(MainWindow));
+        public static readonly DependencyProperty IsMenuVisibleProperty =
+            DependencyProperty.Register("IsMenuVisible", typeof(Boolean), typeof(MainWindow));
 
         public MainWindow()
         {
